@@ -27,9 +27,8 @@ namespace System.Management
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
-        public ManagementObject(string name, string driver_name)
+        public ManagementObject(string driver_name)
         {
-            _properties["Name"] = name;
             _properties["DriverName"] = driver_name;
         }
 
@@ -67,7 +66,7 @@ namespace System.Management
             {
                 var dest = (cups_dest_t)Marshal.PtrToStructure(dests + i * size, typeof(cups_dest_t));
                 var driver_name = Marshal.PtrToStringAnsi(cupsGetOption("printer-make-and-model", dest.num_options, dest.options));
-                collection.Add(new ManagementObject(dest.name, driver_name));
+                collection.Add(new ManagementObject(driver_name));
             }
 
             cupsFreeDests(count, dests);
@@ -77,8 +76,7 @@ namespace System.Management
         [StructLayout(LayoutKind.Sequential)]
         private struct cups_dest_t
         {
-            [MarshalAs(UnmanagedType.LPStr)]
-            public string name;
+            public IntPtr name;
             public IntPtr instance;
             public int is_default;
             public int num_options;
