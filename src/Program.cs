@@ -21,7 +21,7 @@ namespace InstallPrinter
 
         private string _target_port = "lpt1:";
 
-        private string _vb_file_directory = "C:\\Windows\\winsxs\\x86_microsoft-windows-p..inscripts.resources_31bf3856ad364e35_6.1.7600.16385_en-us_0e83b619ada3e7ed";
+        private string _vb_file_directory = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "System32", "Printing_Admin_Scripts", System.Globalization.CultureInfo.InstalledUICulture.Name);
 
         private string _vb_file_name = "prnmngr.vbs";
 
@@ -82,8 +82,8 @@ namespace InstallPrinter
 
 
                 // Both checks run again so the stored result reflects the real state after the add
-                // or the warning form. The add runs in cscript without a wait, so the 3 second
-                // sleep above is all that separates it from this check.
+                // or the warning form. add_printer waits for cscript to finish before the 3 second
+                // sleep above.
                 printer = myProg.check_printers();
                 driver = myProg.check_drivers();
 
@@ -187,6 +187,9 @@ namespace InstallPrinter
                 }
             }
 
+            printer_collection.Dispose();
+            search_collection.Dispose();
+
             if (found_driver)
             {
                 Console.WriteLine(" ");
@@ -227,9 +230,10 @@ namespace InstallPrinter
             };
             
 
-            // The process is started but not awaited, and its exit code is never read. Main's
-            // later check_printers call is the only test of whether this worked.
+            // The process is awaited, but its exit code is never read. Main's later
+            // check_printers call is the only test of whether this worked.
             core_driver_process.Start();
+            core_driver_process.WaitForExit();
         }
 
         public void add_printer_wizard()

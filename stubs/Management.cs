@@ -38,11 +38,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    // Get frees what libcups allocated, so Dispose has nothing left to release here.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery _query;
 
@@ -71,6 +75,10 @@ namespace System.Management
 
             cupsFreeDests(count, dests);
             return collection;
+        }
+
+        public void Dispose()
+        {
         }
 
         [StructLayout(LayoutKind.Sequential)]

@@ -23,6 +23,7 @@ namespace InstallPrinter.Tests
         public ProgramTests()
         {
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Environment.SetEnvironmentVariable("SystemRoot", Path.GetTempPath());
             var program = new Program();
             _target_printer = (string)typeof(Program).GetField("_target_printer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(program);
             _output_file = program._output_file;
@@ -76,12 +77,21 @@ namespace InstallPrinter.Tests
             Assert.Equal(expected, File.ReadAllText(_output_file));
         }
 
-        [Fact]
-        public void missing_printer_is_added_on_the_ps_driver()
+        //
+        // A German Windows keeps the printer admin scripts under its own language folder, and an
+        // lpadmin that takes longer than Main's 3 second sleep stands for a slow add.
+        //
+        [Theory]
+        [InlineData("en_US.UTF-8", 0)]
+        [InlineData("de_DE.UTF-8", 0)]
+        [InlineData("en_US.UTF-8", 4)]
+        public void missing_printer_is_added_on_the_ps_driver(string language, int lpadmin_seconds)
         {
             add_stand_in_printer("OtherPostScriptPrinter");
+            var slow_lpadmin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            shell("mkdir " + slow_lpadmin + " && printf '#!/bin/sh\\nsleep " + lpadmin_seconds + "\\nexec /usr/sbin/lpadmin \"$@\"\\n' > " + slow_lpadmin + "/lpadmin && chmod +x " + slow_lpadmin + "/lpadmin");
 
-            var output = run_program(null);
+            var output = run_program(null, "LANG=" + language + " PATH=" + slow_lpadmin + ":" + Environment.GetEnvironmentVariable("PATH"));
 
             Assert.Contains("ADDING PRINTER", output);
             Assert.Equal("device for " + _target_printer + ": parallel:/dev/lp0", shell("lpstat -v " + _target_printer).Trim());
@@ -120,10 +130,10 @@ namespace InstallPrinter.Tests
         // Runs the program as its start command does, lets answer work its windows, and returns
         // what it printed.
         //
-        private static string run_program(Action<Process> answer)
+        private static string run_program(Action<Process> answer, string environment = "")
         {
             var windows = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "windows");
-            var program = start(windows, "mono \"" + typeof(Program).Assembly.Location + "\"");
+            var program = start("env", environment + " " + windows + " mono \"" + typeof(Program).Assembly.Location + "\"");
             var output = program.StandardOutput.ReadToEndAsync();
             answer?.Invoke(program);
             Assert.True(program.WaitForExit(60000), "the program did not finish");
