@@ -159,13 +159,13 @@ namespace InstallPrinter
 
             var found_driver = false;
 
-            foreach (var printerList in printer_collection)
+            foreach (var printer in printer_collection)
             {
                 // A printer whose DriverName is null throws on ToString. The empty catch skips
                 // that printer and lets the scan go on.
                 try
                 {
-                    var driver = printerList.GetPropertyValue("DriverName").ToString();
+                    var driver = printer.GetPropertyValue("DriverName").ToString();
 
                     if (_debug)
                     {
