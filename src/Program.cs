@@ -289,8 +289,8 @@ namespace InstallPrinter
 
             var sbl = new StringBuilder();
             var l_b_setting_exists = false;
-            var isDebug = !setup;
-            // isDebug is simply the opposite of setup. An existing "Printer Setup=False" line is
+            var old_setup = !setup;
+            // old_setup is simply the opposite of setup. An existing "Printer Setup=False" line is
             // rewritten to "=True" by swapping that text, and the reverse when setup is false.
             while ((str_line = stream_reader.ReadLine()) != null)
             {
@@ -301,7 +301,7 @@ namespace InstallPrinter
                     // below, yet it still counts as an existing setting.
                     if (!str_line.Contains(setup.ToString()))
                     {
-                        var str_new_setting_value = str_line.Replace(isDebug.ToString(), setup.ToString());
+                        var str_new_setting_value = str_line.Replace(old_setup.ToString(), setup.ToString());
                         sbl.Append(str_new_setting_value + "\r\n");
                     }
                     else
