@@ -397,7 +397,7 @@ namespace InstallPrinter
                 //
                 // pdf settings are required
                 //
-                sbl.Append("[Pdf Settings]\n");
+                sbl.Append(str_pdf_settings + "\n");
 
                 sbl.Append("Pdf Generate Option=Intelligent\n");
                 sbl.Append(l_str_new_setting + "\n");
