@@ -73,7 +73,7 @@ namespace InstallPrinter
                         //
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
-                        // The warning form gets this instance, presumably so it can call the
+                        // The warning form gets this instance so it can call the
                         // public add_printer_wizard. Application.Run blocks until the form closes,
                         // and only then does Main check again.
                         Application.Run(new PrinterWizardWarningForm(myProg));
